@@ -72,8 +72,7 @@ static class Setup
 
     static void Shortcut(string folder)
     {
-        var shellType = Type.GetTypeFromProgID("WScript.Shell");
-        dynamic shell = Activator.CreateInstance(shellType);
+        dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
         dynamic item = shell.CreateShortcut(Path.Combine(folder, "Prism.lnk"));
         item.TargetPath = Path.Combine(InstallDir, "Prism.exe");
         item.WorkingDirectory = InstallDir;

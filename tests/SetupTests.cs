@@ -14,6 +14,7 @@ public class SetupTests
     static readonly string Home = Environment.GetEnvironmentVariable("HOME");
     static readonly string Programs = Path.Combine(Home, ".local", "share", "Programs");
     static readonly string InstallDir = Path.Combine(Programs, "Prism");
+    static readonly string PrismExe = Path.Combine(InstallDir, "Prism.exe");
     static readonly string DesktopLink = Path.Combine(Home, "Desktop", "Prism.lnk");
     const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\Prism";
 
@@ -35,13 +36,13 @@ public class SetupTests
         var queue = new Queue<object>(steps);
         var timer = new Timer { Interval = 300 };
         timer.Tick += (s, e) => {
-            var action = queue.Count > 0 ? queue.Peek() as Action : null;
-            if (action != null) { queue.Dequeue(); action(); return; }
+            var next = queue.Count > 0 ? queue.Peek() : null;
+            if (next is Action) { queue.Dequeue(); ((Action)next)(); return; }
             foreach (Form form in Application.OpenForms)
             {
                 var controls = form.Controls.Cast<Control>();
-                var button = controls.OfType<Button>().FirstOrDefault(b => queue.Count > 0 && b.Text == (string)queue.Peek());
-                if (button == null && queue.Count > 0) continue;
+                var button = controls.OfType<Button>().FirstOrDefault(b => b.Text == (string)next);
+                if (button == null && next != null) continue;
                 seen.Add(string.Join("|", new[] { form.Text }.Concat(controls.Select(c => c.Text))));
                 if (button == null) form.Close(); else { queue.Dequeue(); button.PerformClick(); }
                 return;
@@ -58,9 +59,9 @@ public class SetupTests
     {
         var seen = Run(new string[0], "安装 Prism");
         Assert.Equal("安装 Prism|Prism|安装完成。已创建桌面与开始菜单快捷方式。|打开 Prism", seen.Last());
-        Assert.True(File.Exists(Path.Combine(InstallDir, "Prism.exe")));
+        Assert.True(File.Exists(PrismExe));
         Assert.True(File.Exists(Path.Combine(InstallDir, "Uninstall.exe")));
-        Assert.Contains("TargetPath=" + Path.Combine(InstallDir, "Prism.exe"), File.ReadAllText(DesktopLink));
+        Assert.Contains("TargetPath=" + PrismExe, File.ReadAllText(DesktopLink));
         using (var key = Registry.CurrentUser.OpenSubKey(UninstallKey))
         {
             Assert.Equal("Prism", key.GetValue("DisplayName"));
@@ -73,7 +74,7 @@ public class SetupTests
     {
         var seen = Run(new string[0], "安装 Prism", "打开 Prism");
         Assert.Equal(2, seen.Count);
-        var prism = Process.GetProcesses().Where(p => File.Exists("/proc/" + p.Id + "/cmdline") && File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains(Path.Combine(InstallDir, "Prism.exe"))).ToList();
+        var prism = Process.GetProcesses().Where(p => File.Exists("/proc/" + p.Id + "/cmdline") && File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains(PrismExe)).ToList();
         Assert.NotEmpty(prism);
         prism.ForEach(p => p.Kill());
     }
@@ -97,7 +98,7 @@ public class SetupTests
         Run(new string[0], "安装 Prism");
         // The question and the closing note both bear the caption Prism; the error note has none.
         Assert.Equal(new[] { "Prism|Yes|No", "Prism|OK" }, Run(new[] { "/uninstall" }, "Yes", "OK"));
-        Assert.False(File.Exists(Path.Combine(InstallDir, "Prism.exe")));
+        Assert.False(File.Exists(PrismExe));
         Assert.False(File.Exists(DesktopLink));
         Assert.False(File.Exists("Prism.lnk"));
         Assert.Null(Registry.CurrentUser.OpenSubKey(UninstallKey));
@@ -108,7 +109,7 @@ public class SetupTests
     {
         Run(new string[0], "安装 Prism");
         Assert.Equal(new[] { "Prism|Yes|No" }, Run(new[] { "/uninstall" }, "No"));
-        Assert.True(File.Exists(Path.Combine(InstallDir, "Prism.exe")));
+        Assert.True(File.Exists(PrismExe));
         Assert.True(File.Exists(DesktopLink));
         Assert.True(File.Exists("Prism.lnk"));
         Assert.NotNull(Registry.CurrentUser.OpenSubKey(UninstallKey));

@@ -1,4 +1,3 @@
-using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.Win32;
 using System;
 using System.Diagnostics;
